@@ -1,0 +1,17 @@
+using System;
+using System.Diagnostics;
+using System.Reflection;
+
+namespace PCReporter.Utils
+{
+    public static class CurrentVersion
+    {
+        public static string GetFileVersion()
+        {
+            var V = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
+            System.Version version = new(V);
+            return version.ToString();
+        }
+
+    }
+}
