@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using PCReporter.Common;
 using PCReporter.Common.Extensions;
 using PCReporter.Services.Logging;
-using PCReporter.Services.Registry;
 using PCReporter.Services.Scanner;
 using PCReporter.Services.Scanner.Entities;
 using PCReporter.Services.Util;

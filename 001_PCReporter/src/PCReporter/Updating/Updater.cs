@@ -7,7 +7,6 @@ using Ionic.Zip;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PCReporter.Common.Enums;
-using PCReporter.Services.Json;
 using PCReporter.Services.Logging;
 using PCReporter.Utils;
 

@@ -46,7 +46,7 @@ namespace PCReporter.Services.Logging
             }
         }
 
-        public override void Info(string message, EventID eventId,
+        public override void Info(string message, EventID eventId = EventID.General,
             [CallerMemberName] string memberName = null,
             [CallerFilePath] string filePath = null,
             [CallerLineNumber] int lineNumber = 0)
@@ -64,7 +64,7 @@ namespace PCReporter.Services.Logging
             LogToWindows(message, LogType.Warning, eventId, memberName, source, lineNumber);
         }
 
-        public override void ErrorLogAndReport(string message, Exception e, EventID eventId,
+        public override bool ErrorLogAndReport(string message, Exception e, EventID eventId = EventID.General,
             [CallerMemberName] string memberName = null,
             [CallerFilePath] string filePath = null,
             [CallerLineNumber] int lineNumber = 0)
@@ -77,7 +77,7 @@ namespace PCReporter.Services.Logging
             {
                 LogToWindows(e.ToString(), LogType.Error, eventId, memberName, source, lineNumber);
             }
-            ReportingService.ErrorReporter.Send(e);
+            return ReportingService.ErrorReporter.Send(e);
         }
 
         public override void Error(Exception e, EventID eventId,
@@ -98,7 +98,7 @@ namespace PCReporter.Services.Logging
             LogToWindows(message, LogType.Info, EventID.General, memberName, source, lineNumber);
         }
 
-        public override void Custom(string message, Exception e, LogType logType, EventID eventId,
+        public override void Custom(string message, Exception e, LogType logType, EventID eventId = EventID.General,
             [CallerMemberName] string memberName = null,
             [CallerFilePath] string filePath = null,
             [CallerLineNumber] int lineNumber = 0)

@@ -1,4 +1,4 @@
-using static PCReporter.Common.Settings.Settings;
+using static PCReporter.Common.Settings;
 using PCReporter.Services.Logging.Base;
 
 namespace PCReporter.Services.Logging

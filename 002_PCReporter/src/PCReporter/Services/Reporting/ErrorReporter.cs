@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using PCReporter.Common.Settings;
+using PCReporter.Common;
+using static PCReporter.Common.Settings;
 using PCReporter.Services.Logging;
 using System;
 using System.Net;

@@ -37,7 +37,7 @@ namespace PCReporter.Services.Util
 			catch
             {
 				//set a default
-				return (int)LogLevelEnum.Info;
+				return (int)LogLevel.Info;
             }
 
         }

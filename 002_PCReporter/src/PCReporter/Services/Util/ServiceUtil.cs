@@ -53,10 +53,10 @@ namespace PCReporter.Services.Util
             // Any build value not listed falls back to the External name.
             return Common.Settings.Environment.Value switch
             {
-                Build.Internal => "PCReporterQA.exe",
-                Build.Staging => "PCReporterSTG.exe",
-                Build.Development => "PCReporterDEV.exe",
-                Build.External => "PCReporter.exe",
+                Build.QA => "PCReporterQA.exe",
+                Build.STAGING => "PCReporterSTG.exe",
+                Build.DEV => "PCReporterDEV.exe",
+                Build.PROD => "PCReporter.exe",
                 _ => "PCReporter.exe"
             };
         }

@@ -28,7 +28,7 @@ namespace PCReporter.Services.Util {
                 ManagementObjectQueryService managementObjectQueryService = new ManagementObjectQueryService();
                 // The ID is inserted without added quotes, so any quoting it carries is what
                 // delimits the value.
-                IList<ManagementObject> managementObjects = managementObjectQueryService.Query($"Select * from Win32_PnPEntity where PNPDeviceID = {usbDeviceID}");
+                IEnumerable<ManagementObject> managementObjects = managementObjectQueryService.Query($"Select * from Win32_PnPEntity where PNPDeviceID = {usbDeviceID}");
 
                 foreach (ManagementObject managementObject in managementObjects)
                 {
@@ -51,7 +51,7 @@ namespace PCReporter.Services.Util {
         {
             ManagementObjectQueryService managementObjectQueryService = new ManagementObjectQueryService();
             List<string> usbDeviceIDs = new List<string>();
-            IList<ManagementObject> managementObjects = managementObjectQueryService.Query("Select * from Win32_USBControllerDevice");
+            IEnumerable<ManagementObject> managementObjects = managementObjectQueryService.Query("Select * from Win32_USBControllerDevice");
 
             foreach (ManagementObject managementObject in managementObjects)
             {

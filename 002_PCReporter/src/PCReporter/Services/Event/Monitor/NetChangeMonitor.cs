@@ -64,10 +64,10 @@ namespace PCReporter.Services.Event.Monitor
         {
             if (!NetworkInterface.GetIsNetworkAvailable())
             {
-                return NetworkStatus.Offline;
+                return NetworkStatus.OFFLINE;
             }
 
-            return NetworkStatus.Online;
+            return NetworkStatus.Connected;
         }
 
         private bool CheckPing()

@@ -1,5 +1,4 @@
 using PCReporter.Common.Enums;
-using PCReporter.Common.Settings;
 using PCReporter.Services.Util;
 using System;
 using System.Runtime.CompilerServices;
@@ -30,15 +29,15 @@ namespace PCReporter.Services.Logging.Base
             {
                 get
                 {
-                    switch (Common.Settings.Settings.Environment.Value)
+                    switch (Common.Settings.Environment.Value)
                     {
-                        case Build.Test:
+                        case Build.QA:
                             return "QA-PCReporter";
-                        case Build.Stage:
+                        case Build.STAGING:
                             return "STG-PCReporter";
-                        case Build.Dev:
+                        case Build.DEV:
                             return "DEV-PCReporter";
-                        case Build.Prod:
+                        case Build.PROD:
                         default:
                             return "PCReporter";
                     }
@@ -46,7 +45,7 @@ namespace PCReporter.Services.Logging.Base
             }
         }
 
-        public abstract void Info(string message, EventID eventId,
+        public abstract void Info(string message, EventID eventId = EventID.General,
             [CallerMemberName] string memberName = null,
             [CallerFilePath] string filePath = null,
             [CallerLineNumber] int lineNumber = 0);
@@ -56,7 +55,7 @@ namespace PCReporter.Services.Logging.Base
             [CallerFilePath] string filePath = null,
             [CallerLineNumber] int lineNumber = 0);
 
-        public abstract void ErrorLogAndReport(string message, Exception e, EventID eventId,
+        public abstract bool ErrorLogAndReport(string message, Exception e, EventID eventId = EventID.General,
             [CallerMemberName] string memberName = null,
             [CallerFilePath] string filePath = null,
             [CallerLineNumber] int lineNumber = 0);
@@ -76,7 +75,7 @@ namespace PCReporter.Services.Logging.Base
             [CallerFilePath] string filePath = null,
             [CallerLineNumber] int lineNumber = 0);
 
-        public abstract void Custom(string message, Exception e, LogType logType, EventID eventId,
+        public abstract void Custom(string message, Exception e, LogType logType, EventID eventId = EventID.General,
             [CallerMemberName] string memberName = null,
             [CallerFilePath] string filePath = null,
             [CallerLineNumber] int lineNumber = 0);

@@ -63,7 +63,7 @@ namespace PCReporter.Services.Scanner.Modules
                 passwordPolicies = GetPasswordPolicies(),
                 fileShares = DiffTracker<FileShareProperty>.createFromList(_prevFileShares, result.CurrentFileShares),
                 gpo = GetGPOFromWMI(),
-                isAADJoined = Common.Settings.DomainJoinStatus == DomainJoinStatus.AzureAD
+                isAADJoined = Common.Settings.DomainJoinStatus == DomainJoinStatus.Entra
             };
 
             result.Value = configurationProperty;
@@ -93,7 +93,7 @@ namespace PCReporter.Services.Scanner.Modules
                     }
                 }
 
-                if (this.domainJoinStatus == DomainJoinStatus.ActiveDirectory)
+                if (this.domainJoinStatus == DomainJoinStatus.Domain)
                 {
                     // The domain is taken from the current process user's domain name.
                     using (var principalContext = new PrincipalContext(ContextType.Domain, Environment.UserDomainName))
@@ -140,7 +140,7 @@ namespace PCReporter.Services.Scanner.Modules
         {
             var fileShares = new List<FileShareProperty>();
 
-            IList<ManagementObject> managementObjects = _managementObjectQueryService.Query(@"root\CIMV2", "SELECT * FROM Win32_Share");
+            IEnumerable<ManagementObject> managementObjects = _managementObjectQueryService.Query(@"root\CIMV2", "SELECT * FROM Win32_Share");
 
             foreach (ManagementObject managementObject in managementObjects)
             {
@@ -161,7 +161,7 @@ namespace PCReporter.Services.Scanner.Modules
         private List<object> GetGPOFromWMI() {
             var gpoList = new List<object>();
 
-            IList<ManagementObject> managementObjects = _managementObjectQueryService.Query(@"root\rsop\computer", "Select * from RSOP_GPO");
+            IEnumerable<ManagementObject> managementObjects = _managementObjectQueryService.Query(@"root\rsop\computer", "Select * from RSOP_GPO");
 
             foreach (ManagementObject managementObject in managementObjects) {
                 string gpoName = managementObject["Name"]?.ToString();

@@ -1,0 +1,21 @@
+namespace PCReporter.Services.Scanner.Entities
+{
+    public class AVProperty
+    {
+        public string name;
+        /// <summary>
+        /// "Enabled" or "Disabled".
+        /// </summary>
+        public string status;
+
+        public override bool Equals(object obj)
+        {
+            return obj is AVProperty other && name == other.name && status == other.status;
+        }
+
+        public override int GetHashCode()
+        {
+            return name?.GetHashCode() ?? 0;
+        }
+    }
+}
