@@ -42,8 +42,15 @@ namespace System.ServiceProcess
         {
             var signals = new[] { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) };
             service.OnStart(Environment.GetCommandLineArgs().Skip(1).ToArray());
-            UnixSignal.WaitAny(signals);
+            // WaitAny alone misses a signal that came before it was called.
+            while (!signals.Any(s => s.IsSet))
+            {
+                UnixSignal.WaitAny(signals, 1000);
+            }
             service.OnStop();
+            // The process ends with the service, as under the SCM, without Mono finalizing what the
+            // service still holds (its event log watcher throws when finalized).
+            Stdlib.exit(0);
         }
     }
 
