@@ -23,8 +23,10 @@ namespace PCReporter.Tests
     /// registry, a local event log, stubs/bin on PATH), the web service stand-in on a free loopback
     /// port, and the agent's config.json and machineid.txt in a folder of the test run.
     /// </summary>
-    public abstract class HostTest
+    public abstract class HostTest : IDisposable
     {
+        private static readonly HashSet<string> registryKeys = new HashSet<string>();
+
         protected static readonly string Dir = Path.Combine(Path.GetTempPath(), "pcr-tests-" + Guid.NewGuid().ToString("N"));
         protected static readonly string StatePath = Path.Combine(Dir, "host.json");
         protected static readonly string BinLog = Path.Combine(Dir, "stub-bin.log");
@@ -117,6 +119,7 @@ namespace PCReporter.Tests
         /// </summary>
         protected static void SetRegistry(string path, string values)
         {
+            registryKeys.Add(path);
             using (var key = Hive(path, out var sub).CreateSubKey(sub))
             {
                 foreach (var value in JObject.Parse(values).Properties())
@@ -126,9 +129,16 @@ namespace PCReporter.Tests
             }
         }
 
-        protected static void DeleteRegistry(string path)
+        /// <summary>
+        /// Removes what the test wrote into the registry.
+        /// </summary>
+        public void Dispose()
         {
-            Hive(path, out var sub).DeleteSubKeyTree(sub, false);
+            foreach (var path in registryKeys)
+            {
+                Hive(path, out var sub).DeleteSubKeyTree(sub, false);
+            }
+            registryKeys.Clear();
         }
 
         private static RegistryKey Hive(string path, out string sub)
