@@ -129,6 +129,11 @@ namespace PCReporter.Tests
             }
         }
 
+        protected static void DeleteRegistryKey(string path)
+        {
+            Hive(path, out var sub).DeleteSubKeyTree(sub, false);
+        }
+
         /// <summary>
         /// Removes what the test wrote into the registry.
         /// </summary>

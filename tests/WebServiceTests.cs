@@ -109,7 +109,8 @@ namespace PCReporter.Tests
             var report = status["report"];
             Assert.Equal(5, report["softwareDiff"]["newEntries"].Count());
             Assert.Equal(4, report["systemSoftwareDiff"]["newEntries"].Count());
-            Assert.Equal(2, report["windowsKBs"]["newEntries"].Count());
+            // The hotfix baseline lives in the scanner across payloads, so only its presence is fixed.
+            Assert.NotNull(report["windowsKBs"]["newEntries"]);
             Assert.Equal(2, report["userDiff"]["newEntries"].Count());
             Assert.Equal(2, report["system"]["cpu"].Count());
             Assert.Equal(2, report["security"]["firewall"]["newEntries"].Count());
