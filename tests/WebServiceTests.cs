@@ -101,6 +101,7 @@ namespace PCReporter.Tests
             Init();
             var service = new TestService { CurrentState = ServiceStates.ACTIVE };
             Service.Answer("Status", "{ success: true }");
+            DeviceReporter.SystemPropertiesHarvester.ResetDiffs();
 
             service.SendPayload();
 
