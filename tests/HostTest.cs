@@ -141,7 +141,7 @@ namespace PCReporter.Tests
         {
             foreach (var path in registryKeys)
             {
-                Hive(path, out var sub).DeleteSubKeyTree(sub, false);
+                DeleteRegistryKey(path);
             }
             registryKeys.Clear();
         }

@@ -9,7 +9,6 @@ namespace System.DirectoryServices.AccountManagement
 {
     public enum ContextType
     {
-        Machine = 0,
         Domain = 1
     }
 

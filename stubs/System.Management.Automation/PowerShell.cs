@@ -45,9 +45,11 @@ namespace System.Management.Automation
 
     public class PSObject
     {
+        private readonly object baseObject;
+
         internal PSObject(object baseObject)
         {
-            BaseObject = baseObject;
+            this.baseObject = baseObject;
             var properties = baseObject is JObject o
                 ? o.Properties().Select(p => new PSPropertyInfo(p.Name, HostState.ToClr(p.Value))).ToList()
                 : new List<PSPropertyInfo>();
@@ -59,13 +61,11 @@ namespace System.Management.Automation
             Properties = new PSMemberInfoCollection<PSPropertyInfo>(properties);
         }
 
-        public object BaseObject { get; }
-
         public PSMemberInfoCollection<PSPropertyInfo> Properties { get; }
 
         public override string ToString()
         {
-            return BaseObject as string ?? "@{" + string.Join("; ", Properties.Select(p => p.Name + "=" + p.Value)) + "}";
+            return baseObject as string ?? "@{" + string.Join("; ", Properties.Select(p => p.Name + "=" + p.Value)) + "}";
         }
     }
 

@@ -85,8 +85,6 @@ namespace System.Management
             this.objects = objects;
         }
 
-        public int Count => objects.Count;
-
         public IEnumerator GetEnumerator() => objects.GetEnumerator();
 
         public void Dispose() { }
