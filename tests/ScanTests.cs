@@ -140,7 +140,8 @@ namespace PCReporter.Tests
             Settings.DomainJoinStatus = DomainJoinStatus.None;
 
             Assert.Equal(new[] { "Deny_All", "Deny_Write" }, configuration.usbPolicies.Where(p => p.Value).Select(p => p.Key).OrderBy(k => k));
-            Assert.Empty(configuration.passwordPolicies);
+            // The winning settings only, as the host types them; the Kerberos MaxTicketAge is left out.
+            Assert.Equal(new Dictionary<string, object> { ["MinimumPasswordLength"] = 12L, ["LockoutBadCount"] = 5L, ["PasswordComplexity"] = true }, configuration.passwordPolicies);
             Assert.Equal(2, configuration.fileShares.newEntries.Count);
             Assert.Equal(2, configuration.gpo.Count);
             Assert.True(configuration.isAADJoined);

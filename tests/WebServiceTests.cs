@@ -116,6 +116,7 @@ namespace PCReporter.Tests
             Assert.Equal(2, report["system"]["cpu"].Count());
             Assert.Equal(2, report["security"]["firewall"]["newEntries"].Count());
             Assert.Equal(2, report["configuration"]["fileShares"]["newEntries"].Count());
+            Assert.True(JToken.DeepEquals(JObject.Parse("{ MinimumPasswordLength: 12, LockoutBadCount: 5, PasswordComplexity: true }"), report["configuration"]["passwordPolicies"]));
             Assert.Equal(ServiceStates.ACTIVE, service.CurrentState);
 
             Service.Answer("Status", "{ success: false }");
