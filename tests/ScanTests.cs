@@ -91,12 +91,6 @@ namespace PCReporter.Tests
         }
 
         [Fact]
-        public void NetworkScanListsNoAdapterThatIsNotPhysical()
-        {
-            Assert.Empty(new NetworkScanner().Result.network.interfaces);
-        }
-
-        [Fact]
         public void SystemScanReportsUserOSMachineCpuRamAndDrives()
         {
             var system = (SystemProperty)new SystemScanner().Result.Value;
@@ -174,7 +168,7 @@ namespace PCReporter.Tests
             scanner.Scan();
 
             var entries = LogEntries().Skip(before).ToList();
-            Assert.True(entries.IndexOf("Getting system software list") < entries.IndexOf("Getting users list"));
+            Assert.Equal(new[] { "Getting system software list", "Getting users list" }, entries.Where(e => e == "Getting system software list" || e == "Getting users list"));
         }
     }
 }

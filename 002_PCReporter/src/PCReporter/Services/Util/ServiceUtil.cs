@@ -50,7 +50,7 @@ namespace PCReporter.Services.Util
         /// </summary>
         private static string GetServiceName()
         {
-            // Any build value not listed falls back to the External name.
+            // Any build value not listed falls back to the PROD name.
             return Common.Settings.Environment.Value switch
             {
                 Build.QA => "PCReporterQA.exe",
