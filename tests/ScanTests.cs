@@ -65,10 +65,10 @@ namespace PCReporter.Tests
         [Fact]
         public void HotfixScanListsKBNumbersAndDiffsThem()
         {
-            new KBPatchesScanner().Run();
+            var first = new KBPatchesScanner(null).Result;
             State("{ powershell: { 'Get-HotFix': [{ HotFixID: 'KB5031356' }, { HotFixID: 'KB5032189' }] } }");
 
-            var result = new KBPatchesScanner().Result;
+            var result = new KBPatchesScanner((List<string>)first.Value).Result;
 
             Assert.Equal(new[] { "5031356", "5032189" }, (List<string>)result.Value);
             Assert.Equal(new[] { "5032189" }, result.windowsKBs.newEntries);

@@ -55,6 +55,7 @@ namespace PCReporter.Tests
 
         [Theory]
         [InlineData("{ success: true, errorInfo: 'Unknown token', registrationStatus: 'Denied' }")]
+        [InlineData("{ success: true, errorInfo: 'Unknown token' }")]
         [InlineData("1")]
         [InlineData(null)]
         public void FailedRegistrationGoesBackToRegister(string response)
@@ -95,6 +96,23 @@ namespace PCReporter.Tests
         }
 
         [Fact]
+        public void UninstallFindsTheProductOfTheQABuild()
+        {
+            Init();
+            State("{ wmi: { Win32_Product: [{ Name: 'PCReporterQA', IdentifyingNumber: '{QA-1}' }] } }");
+            Settings.Environment.Value = Build.QA;
+            try
+            {
+                Uninstaller.Uninstall();
+            }
+            finally
+            {
+                Settings.Environment.Value = Build.PROD;
+            }
+            Assert.Contains("msiexec /x {QA-1}/NoRestart /Passive", BinCalls());
+        }
+
+        [Fact]
         public void StatusReportHoldsEveryScanAndAFailedUploadResetsTheState()
         {
             FullHost();
@@ -110,11 +128,11 @@ namespace PCReporter.Tests
             var report = status["report"];
             Assert.Equal(5, report["softwareDiff"]["newEntries"].Count());
             Assert.Equal(4, report["systemSoftwareDiff"]["newEntries"].Count());
-            // The hotfix baseline lives in the scanner across payloads, so only its presence is fixed.
-            Assert.NotNull(report["windowsKBs"]["newEntries"]);
+            Assert.Equal(2, report["windowsKBs"]["newEntries"].Count());
             Assert.Equal(2, report["userDiff"]["newEntries"].Count());
             Assert.Equal(2, report["system"]["cpu"].Count());
             Assert.Equal(2, report["security"]["firewall"]["newEntries"].Count());
+            Assert.Equal(2, report["security"]["av"]["newEntries"].Count());
             Assert.Equal(2, report["configuration"]["fileShares"]["newEntries"].Count());
             Assert.True(JToken.DeepEquals(JObject.Parse("{ MinimumPasswordLength: 12, LockoutBadCount: 5, PasswordComplexity: true }"), report["configuration"]["passwordPolicies"]));
             Assert.Equal(ServiceStates.ACTIVE, service.CurrentState);
@@ -123,7 +141,8 @@ namespace PCReporter.Tests
             service.SendPayload();
             Assert.Equal(ServiceStates.REGISTER, service.CurrentState);
             Assert.True(Settings.IsFirstPayload);
-            Assert.Equal(5, DeviceReporter.SystemPropertiesHarvester.buildPayload().softwareDiff.newEntries.Count);
+            var rebuilt = DeviceReporter.SystemPropertiesHarvester.buildPayload();
+            Assert.Equal((5, 2, 2), (rebuilt.softwareDiff.newEntries.Count, rebuilt.security.av.newEntries.Count, rebuilt.windowsKBs.newEntries.Count));
         }
 
         [Fact]

@@ -43,6 +43,10 @@ namespace DeviceReporter
                     deviceName = source.deviceName;
                     payloadCreatedAtUTC = source.payloadCreatedAtUTC;
                     localTimeZone = source.localTimeZone;
+                    isFirstPayload = source.isFirstPayload;
+                    portsDiff = new DiffTracker<Ports>(source.portsDiff);
+                    system = source.system;
+                    configuration = source.configuration;
                     userDiff = new DiffTracker<UsersProperty>(source.userDiff);
                     softwareDiff = new DiffTracker<SoftwareProperty>(source.softwareDiff);
                     systemSoftwareDiff = new DiffTracker<SystemSoftwareProperty>(source.systemSoftwareDiff);

@@ -24,7 +24,7 @@ namespace DeviceReporter
     /// </summary>
     public class SystemPropertiesHarvester
     {
-        static string targetURL = @"http:/" +"/10.10.20.5:9000/api/pc-monitor";
+        static string targetURL = @"https:/" +"/10.10.20.5:9000/api/pc-monitor";
         static List<SoftwareProperty> prevInstalledSoftware = null;
         static List<UsersProperty> prevUsers = null;
         static List<SystemSoftwareProperty> prevSystemSoftware = null;
@@ -49,7 +49,9 @@ namespace DeviceReporter
             prevSystemSoftware = null;
             prevPorts = null;
             prevFirewalls = null;
+            prevAVs = null;
             prevFileShares = null;
+            prevKBs = null;
         }
 
         /// <summary>
@@ -85,7 +87,7 @@ namespace DeviceReporter
                 #endregion
 
                 #region KBPatches
-                KBPatchesScanResult kb = new KBPatchesScanner().Result;
+                KBPatchesScanResult kb = new KBPatchesScanner(prevKBs).Result;
                 List<string> KBs = (List<string>)kb.Value;
                 packet.windowsKBs = kb.windowsKBs;
                 prevKBs = new List<string>(KBs);

@@ -3,6 +3,7 @@ using PCReporter.Updating;
 using PCReporter.Utils;
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.ServiceProcess;
 using System.Threading;
 using System.Timers;
@@ -221,6 +222,15 @@ namespace PCReporter
                     "PCReporter service stopped.",
                     EventID.StoppingService
                 );
+            startupTimer?.Dispose();
+            tmrTime.Stop();
+            heartbeatTimer.Stop();
+            SoftwareInstallMonitor?.Stop();
+            if (updateEnabled)
+            {
+                Updater.Disable();
+                updateEnabled = false;
+            }
         }
         #endregion
 
@@ -388,6 +398,7 @@ namespace PCReporter
         /// Tries to perform the registration process of the machine
         /// </summary>
         /// <returns></returns>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         protected bool doRegister()
         {
             LoggingService.Instance.Info(
@@ -430,7 +441,7 @@ namespace PCReporter
                     {
                         CurrentState = ServiceStates.REGISTER;
                     }
-                    string status = r.registrationStatus.ToUpper();
+                    string status = (r.registrationStatus ?? "").ToUpper();
                     // Here we make sure that registration is valid
                     // if not then the service will continue to register
                     // until its approved.
@@ -626,8 +637,7 @@ namespace PCReporter
                 return null;
             }
 
-            // SavePrevPayload returns null when nothing changed, so an unchanged payload clears
-            // prevPayload and the next build always saves a fresh copy. The status message below
+            // SavePrevPayload keeps prevPayload when nothing changed. The status message below
             // is built and sent whether or not anything changed.
             prevPayload = SavePrevPayload(currentPayload);
 
@@ -656,7 +666,7 @@ namespace PCReporter
             if (prevPayload != null && payload.Equals(prevPayload))
             {
                 LoggingService.Instance.Info("No change from previous payload.", EventID.TraceLogging);
-                return null;
+                return prevPayload;
             }
             LoggingService.Instance.Info("Saving current payload.", EventID.TraceLogging);
             prevJson = tmpPayloadJson;

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Runtime.CompilerServices;
 using System.Timers;
 using Ionic.Zip;
 using Newtonsoft.Json;
@@ -124,7 +125,7 @@ namespace PCReporter.Updating
         private static void ApplyUpdate()
         {
             WriteLog("Executing MSI for update");
-            Process proc = new Process();
+            using Process proc = new Process();
 
             proc.StartInfo = new ProcessStartInfo()
             {
@@ -216,6 +217,7 @@ namespace PCReporter.Updating
         }
 
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private static void TimerEvent(Object source, ElapsedEventArgs args)
         {
             if (CheckIfUpdateTime())

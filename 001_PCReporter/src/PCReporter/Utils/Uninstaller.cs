@@ -20,7 +20,7 @@ namespace PCReporter.Utils
                 switch (Settings.Environment.Value)
                 {
                     case Build.QA:
-                        return "PCReporterQA ";
+                        return "PCReporterQA";
                     case Build.STAGING:
                         return "PCReporterSTG";
                     case Build.DEV:

@@ -17,6 +17,11 @@ namespace PCReporter.Services.Scanner.Modules
         /// </summary>
         private static System.Collections.Generic.List<string> prevKBs;
 
+        public KBPatchesScanner(List<string> prevKBs)
+        {
+            KBPatchesScanner.prevKBs = prevKBs;
+        }
+
         public KBPatchesScanResult Result
         {
             // Each read runs a full scan and replaces the shared baseline.
@@ -39,8 +44,8 @@ namespace PCReporter.Services.Scanner.Modules
 
             result.windowsKBs = DiffTracker<string>.createFromList(KBPatchesScanner.prevKBs, kbs);
 
-            // Whatever GetKBs returned, even an empty list after a failure, becomes the next
-            // baseline.
+            // Whatever GetKBs returned becomes the next baseline; after a failure that is the
+            // previous baseline.
             KBPatchesScanner.prevKBs = new System.Collections.Generic.List<string>(kbs);
 
             return result;
@@ -85,8 +90,10 @@ namespace PCReporter.Services.Scanner.Modules
             }
             catch (Exception ex)
             {
-                // A failure logs and reports, then returns the KBs collected so far.
+                // A failure logs and reports, then returns the previous baseline, or the KBs
+                // collected so far when there is none.
                 _ = LoggingService.Instance.ErrorLogAndReport(ex.Message, ex, EventID.CommonException, nameof(GetKBs));
+                return prevKBs ?? kbs;
             }
 
             return kbs;
