@@ -72,6 +72,11 @@ namespace PCReporter.Tests
             Assert.Equal("30", (string)written["UpdaterInterval"]);
             Assert.Equal(ServiceURL, (string)written["WebServiceURL"]);
             Assert.Equal(2, (int)written["LogLevel"]);
+
+            // Reading the config logs no stored token.
+            WriteConfig("{ Token: 'STORED-TOKEN-TEXT' }");
+            new FileConfig().Get();
+            Assert.DoesNotContain(LogEntries(), e => e.Contains("STORED-TOKEN-TEXT"));
         }
 
         [Fact]

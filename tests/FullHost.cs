@@ -26,8 +26,8 @@ namespace PCReporter.Tests
                             { Name: 'cdpusersvc', State: 'Running', Description: 'Connected Devices', StartName: null, StartMode: 'Auto' },
                             { Name: 'cdpusersvc_1a2b', State: 'Running', Description: 'Connected Devices', StartName: null, StartMode: 'Auto' },
                             { Name: 'cdpusersvc_3c4d', State: 'Running', Description: 'Connected Devices', StartName: null, StartMode: 'Auto' }],
-            FirewallProduct: [{ DisplayName: 'Contoso Firewall', ProductState: 266240 }, { DisplayName: 'Fabrikam Firewall', ProductState: 135168 }],
-            AntiVirusProduct: [{ DisplayName: 'Contoso AV', ProductState: 397568 }, { DisplayName: 'Fabrikam AV', ProductState: 135424 }],
+            FirewallProduct: [{ DisplayName: 'Contoso Firewall', ProductState: 69632 }, { DisplayName: 'Fabrikam Firewall', ProductState: 65536 }],
+            AntiVirusProduct: [{ DisplayName: 'Contoso AV', ProductState: 397568 }, { DisplayName: 'Fabrikam AV', ProductState: 393472 }],
             Win32_Share: [{ Name: 'ADMIN$', Path: 'C:\\Windows', Description: 'Remote Admin', Status: 'OK' },
                           { Name: 'Data', Path: 'D:\\Data', Description: 'Team data', Status: 'OK' }],
             RSOP_GPO: [{ Name: 'Default Domain Policy', Enabled: true }, { Name: 'Baseline', Enabled: true }, { Name: 'Old', Enabled: false }],
@@ -59,7 +59,7 @@ namespace PCReporter.Tests
         {
             State("{ wmi: {" + Wmi + "}, powershell: {" + PowerShell + "} }");
             SetRegistry(@"LocalMachine\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "{ UBR: 3803, CurrentBuild: '19045', CurrentBuildNumber: '19045', ProductName: 'Windows 10 Pro', DisplayVersion: '22H2', CurrentMajorVersionNumber: 10, CurrentMinorVersionNumber: 0, InstallationType: 'Client' }");
-            SetRegistry(Uninstall + @"\{11111111-AAAA}", "{ DisplayName: 'Contoso Office', DisplayVersion: '16.0.1', Publisher: 'Contoso', InstallDate: '2024-03-01' }");
+            SetRegistry(Uninstall + @"\{11111111-AAAA}", "{ DisplayName: 'Contoso Office', DisplayVersion: '16.0.1', Publisher: 'Contoso', InstallDate: '20240301' }");
             SetRegistry(Uninstall + @"\{22222222-BBBB}", "{ DisplayName: 'Kaseya Agent (abc123)', DisplayVersion: '9.5', Publisher: 'Kaseya', InstallDate: '2023-11-20' }");
             SetRegistry(Uninstall + @"\{33333333-CCCC}", "{ DisplayVersion: '1.0', Publisher: 'Hidden component' }");
             SetRegistry(@"Users\" + UserSid + @"\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Zoom", "{ DisplayName: 'Zoom', DisplayVersion: '5.17', Publisher: 'Zoom Video', InstallDate: '2024-05-02' }");

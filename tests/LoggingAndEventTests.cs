@@ -79,6 +79,8 @@ namespace PCReporter.Tests
         public void SoftwareInstallEntriesSendAStatusWhenActive()
         {
             var service = ServiceWithEvents(ServiceStates.ACTIVE);
+            // A second Start replaces the watched log, so each entry still sends once.
+            service.SoftwareInstallMonitor.Start();
             try
             {
                 var sent = Service.Bodies("Status").Count;

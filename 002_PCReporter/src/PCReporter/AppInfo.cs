@@ -52,7 +52,7 @@ namespace PCReporter
         public static List<AppInfo> getApps()
         {
             var appList = new List<AppInfo>();
-            var ps = PowerShell.Create();
+            using var ps = PowerShell.Create();
             ps.AddCommand(string.Format("Get-AppxPackage"));
 
             // Invoke runs synchronously and returns every package before the loop starts.

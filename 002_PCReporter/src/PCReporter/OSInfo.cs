@@ -73,7 +73,7 @@ namespace PCReporter
         {
             LoggingService.Instance.Info("Retrieving OS Build from registry");
 
-            RegistryKey key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion");
+            using RegistryKey key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion");
             // UBR is not null-checked before ToString, so this value must exist.
             string UBR = key.GetValue("UBR").ToString();
             // CurrentBuild 19045 and UBR 3803 give "19045.3803". An absent CurrentBuild leaves the
@@ -90,7 +90,8 @@ namespace PCReporter
             LoggingService.Instance.Info("Retrieving OS Edition from registry");
             // The null-conditional returns null only when ProductName is absent. A missing key
             // still throws.
-            return Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion").GetValue("ProductName")?.ToString();
+            using RegistryKey key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion");
+            return key.GetValue("ProductName")?.ToString();
         }
 
         /// <summary>
@@ -101,7 +102,8 @@ namespace PCReporter
         {
             LoggingService.Instance.Info("Retrieving OS Version from registry");
             // Version is null when DisplayVersion is absent.
-            return Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion").GetValue("DisplayVersion")?.ToString();
+            using RegistryKey key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion");
+            return key.GetValue("DisplayVersion")?.ToString();
         }
     }
 }

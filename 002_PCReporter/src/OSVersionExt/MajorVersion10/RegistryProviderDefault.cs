@@ -6,11 +6,11 @@ namespace OSVersionExt.MajorVersion10
     public class RegistryProviderDefault : IRegistry
     {
         /// <summary>
-        /// Returns null when the key is absent and defaultValue when only the value is absent.
+        /// Returns defaultValue when the key or the value is absent.
         /// </summary>
         public object GetValue(string keyName, string valueName, object defaultValue)
         {
-            return Microsoft.Win32.Registry.GetValue(keyName, valueName, defaultValue);
+            return Microsoft.Win32.Registry.GetValue(keyName, valueName, defaultValue) ?? defaultValue;
         }
     }
 }

@@ -42,7 +42,7 @@ namespace PCReporter.Services.Config
         /// <summary>
         /// In-memory here to ensure no tokens are written to the disk.
         /// </summary>
-        public string ClearToken { get; }
+        public string ClearToken { get; private set; }
 
         /// <summary>
         /// Returns the settings from disk, but the token comes from memory and the machine ID from
@@ -52,8 +52,7 @@ namespace PCReporter.Services.Config
         {
             try
             {
-                // ReadFromFile returns null on invalid JSON, so the property reads below throw a
-                // NullReferenceException. That exception is not caught here.
+                // ReadFromFile throws on invalid JSON, which is reported below.
                 var config = ReadFromFile(ConfigPath);
 
                 var machineID = GetMachineID(out var writeNewValue);
@@ -98,9 +97,9 @@ namespace PCReporter.Services.Config
         /// </summary>
         private void WritePrivate(string propertyName, object value)
         {
-            // The logged value includes the encrypted token when this is called from
-            // WriteTokenToFile.
-            WriteLog($"Writing value {value}");
+            // The token itself, even encrypted, is never logged.
+            var shownValue = propertyName.Equals("Token") ? "(token)" : value;
+            WriteLog($"Writing value {shownValue}");
             
             try
             {
@@ -110,8 +109,7 @@ namespace PCReporter.Services.Config
                     DateParseHandling = DateParseHandling.None
                 };
 
-                // This read also returns null on invalid JSON, in which case the serialized object
-                // is null and Parse throws.
+                // This read also throws on invalid JSON.
                 var current = ReadFromFile(ConfigPath);
                 var jObject = JObject.Parse(JsonConvert.SerializeObject(current, settings));
 
@@ -121,7 +119,7 @@ namespace PCReporter.Services.Config
             }
             catch(Exception exception)
             {
-                string message = $"Exception occurred trying to write to config {ConfigPath}: Name:{propertyName} Value:{value}";
+                string message = $"Exception occurred trying to write to config {ConfigPath}: Name:{propertyName} Value:{shownValue}";
                 LoggingService.Instance.ErrorLogAndReport(message, exception, EventID.FILE_CONFIG_FAILURE, nameof(WritePrivate));
 
                 throw exception;
@@ -196,6 +194,7 @@ namespace PCReporter.Services.Config
         public void ResetToken()
         {
             // This also deletes the license file when the write succeeds.
+            ClearToken = string.Empty;
             WriteToken(string.Empty);
         }
 
@@ -206,12 +205,12 @@ namespace PCReporter.Services.Config
         /// <returns>Config POCO</returns>
         private PCRConfig ReadFromFile(string filePath)
         {
-            // Stays null when deserialization fails; callers must handle a null result.
+            // Invalid JSON is logged and rethrown, so Get reports it.
             PCRConfig result = null;
             var rawJson = File.ReadAllText(filePath);
 
-            // The raw text includes the stored token as it appears in the file.
-            WriteLog($"Raw config: { rawJson }");
+            // The raw text holds the stored token, so only the path is logged.
+            WriteLog($"Raw config: { filePath }");
 
             var settings = new JsonSerializerSettings
             {
@@ -226,6 +225,7 @@ namespace PCReporter.Services.Config
             catch
             {
                 LoggingService.Instance.Warning("Invalid json config file read.", EventID.FILE_CONFIG_FAILURE, nameof(ReadFromFile));
+                throw;
             }
 
             return result;

@@ -33,7 +33,7 @@ namespace PCReporter.Services.Util
 				{
 					// OpenSubKey returns null for a missing path, which moves on to the next
 					// candidate.
-					RegistryKey rkNode = Registry.LocalMachine.OpenSubKey(item);
+					using RegistryKey rkNode = Registry.LocalMachine.OpenSubKey(item);
 					if (rkNode != null)
 					{
 						// A present key with a missing value throws on ToString. That is logged,
@@ -68,7 +68,7 @@ namespace PCReporter.Services.Util
 				var path = @"SOFTWARE\WOW6432Node\Northwind Systems Inc.\PCReporter";
 				// CreateSubKey opens the key or creates it, and needs write access to HKLM. Writes
 				// go only to the first path read above.
-				RegistryKey rkNode = Registry.LocalMachine.CreateSubKey(path);
+				using RegistryKey rkNode = Registry.LocalMachine.CreateSubKey(path);
 				rkNode.SetValue(KeyName, Value);
 
 				return true;

@@ -37,7 +37,7 @@ namespace PCReporter.Services.Util
                 // The name is quoted so names with spaces reach sc as one argument. The process is
                 // not awaited, so only errors from the lookup or from starting cmd reach the catch
                 // below.
-                _ = System.Diagnostics.Process.Start("cmd.exe", $"/c sc failure \"{serviceName}\" reset=0 actions=restart/{delay}/restart/{delay}/restart/{delay}");
+                System.Diagnostics.Process.Start("cmd.exe", $"/c sc failure \"{serviceName}\" reset=0 actions=restart/{delay}/restart/{delay}/restart/{delay}")?.Dispose();
             }
             catch (Exception ex)
             {
@@ -96,7 +96,7 @@ namespace PCReporter.Services.Util
 
             try
             {
-                var servicesKey = Microsoft.Win32.RegistryKey.OpenBaseKey(
+                using var servicesKey = Microsoft.Win32.RegistryKey.OpenBaseKey(
                             Microsoft.Win32.RegistryHive.LocalMachine,
                             Microsoft.Win32.RegistryView.Default)
                             .OpenSubKey(@"SYSTEM\CurrentControlSet\Services");
@@ -104,7 +104,8 @@ namespace PCReporter.Services.Util
                 // Any exception ends the loop, and the names already collected are still returned.
                 foreach (var subKeyName in servicesKey.GetSubKeyNames())
                 {
-                    var typeValue = servicesKey.OpenSubKey(subKeyName).GetValue("Type");
+                    using var serviceKey = servicesKey.OpenSubKey(subKeyName);
+                    var typeValue = serviceKey.GetValue("Type");
 
                     if (typeValue != null)
                     {

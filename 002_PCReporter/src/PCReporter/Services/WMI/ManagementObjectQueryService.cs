@@ -25,10 +25,10 @@ namespace PCReporter.Services.WMI
         {
             // The single-argument searcher uses the default WMI scope on the local machine.
             using (var moSearcher = new ManagementObjectSearcher(query))
+            using (var collection = moSearcher.Get())
             {
-                // Get runs the query here. OfType defers walking the returned collection until the
-                // caller enumerates it.
-                return moSearcher.Get().OfType<ManagementObject>();
+                // Get runs the query here; the results are read before the collection is disposed.
+                return collection.OfType<ManagementObject>().ToList();
             }
         }
 
@@ -43,8 +43,9 @@ namespace PCReporter.Services.WMI
             // scope is a WMI namespace path, e.g. root\cimv2, optionally prefixed with a machine
             // name.
             using (var moSearcher = new ManagementObjectSearcher(scope, query))
+            using (var collection = moSearcher.Get())
             {
-                return moSearcher.Get().OfType<ManagementObject>();
+                return collection.OfType<ManagementObject>().ToList();
             }
         }
 

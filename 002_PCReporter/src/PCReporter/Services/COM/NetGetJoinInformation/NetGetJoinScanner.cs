@@ -139,10 +139,11 @@ namespace PCReporter.Services.COM.NetGetJoinInformation
 				// A null tenant ID asks for the join information of the device.
 				int ret = NetGetAadJoinInformation(null, out pDomainInfo);
 				LoggingService.Instance.Info($"Check for aad join status using NetGetAadJoinInformation returned {ret}", EventID.NET_JOIN_INFORMATION_TEST, nameof(IsAADJoined));
-				if (ret == 0)
+				// A device that is not joined gets no buffer.
+				if (ret == 0 && pDomainInfo != IntPtr.Zero)
 				{
-					// The returned buffer is not freed after it is read.
 					DSREG_JOIN_INFO g = (DSREG_JOIN_INFO)Marshal.PtrToStructure(pDomainInfo, typeof(DSREG_JOIN_INFO));
+					NetFreeAadJoinInformation(pDomainInfo);
 					// Any non-default field counts as joined. A zeroed structure means no join
 					// information.
 					status = g.Equals(default(DSREG_JOIN_INFO)) == false;

@@ -17,8 +17,8 @@ namespace PCReporter.Services.Event.Monitor
         private EventLog _eventLog;
 
         /// <summary>
-        /// Watching starts on construction. Another Start call attaches a second EventLog, and
-        /// every matching entry is then raised twice.
+        /// Watching starts on construction. Another Start call stops watching the EventLog it
+        /// replaces, so every matching entry is raised once.
         /// </summary>
         public SoftwareInstallMonitor()
         {
@@ -51,6 +51,8 @@ namespace PCReporter.Services.Event.Monitor
 
         public void Start()
         {
+            if (_eventLog != null)
+                Stop();
             _eventLog = new EventLog("Application")
             {
                 EnableRaisingEvents = true

@@ -90,6 +90,7 @@ namespace PCReporter.Services.Scanner.Modules
                         {
                             groups.AddIfUnique(group.Name);
                         }
+                        group.Dispose();
                     }
                 }
 

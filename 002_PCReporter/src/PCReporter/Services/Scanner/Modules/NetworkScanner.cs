@@ -183,7 +183,7 @@ namespace PCReporter.Services.Scanner.Modules
         private static bool TryReachGateway(IPInterfaceProperties ipp)
         {
             bool called = false;
-            Ping ping = new Ping();
+            using Ping ping = new Ping();
 
             try
             {
@@ -210,7 +210,7 @@ namespace PCReporter.Services.Scanner.Modules
         private static bool TryReachDns(IPInterfaceProperties ipp)
         {
             bool called = false;
-            Ping ping = new Ping();
+            using Ping ping = new Ping();
 
             try
             {

@@ -256,16 +256,17 @@ namespace PCReporter.Services.Scanner.Modules
         }
 
         /// <summary>
-        /// Tests bit 18 of the ProductState number. Padding to 24 digits and reversing means string
-        /// index i equals bit i counted from the least significant bit. Example: 266240 = 2^18 +
-        /// 4096 gives Enabled. Text that won't parse leaves c at 0, which gives Disabled.
+        /// Tests bit 12 (0x1000, product on) of the ProductState number. Padding to 24 digits and
+        /// reversing means string index i equals bit i counted from the least significant bit.
+        /// Example: 266240 = 2^18 + 4096 gives Enabled. Text that won't parse leaves c at 0, which
+        /// gives Disabled.
         /// </summary>
         private string DecodeState(string s)
         {
             int.TryParse(s, out int c);
             string bits = new string(ToBinary(c).Reverse().ToArray());
 
-            bool IsEnabled = GetBit(bits, 18);
+            bool IsEnabled = GetBit(bits, 12);
             if (!IsEnabled) return "Disabled";
 
             return "Enabled";
@@ -274,8 +275,8 @@ namespace PCReporter.Services.Scanner.Modules
         private string ToBinary(int value)
         {
             string bin = Convert.ToString(value, 2);
-            // The padding guarantees index 18 exists for small values. Longer binary strings are
-            // left as they are, and index 18 still maps to bit 18 after the reversal.
+            // The padding guarantees index 12 exists for small values. Longer binary strings are
+            // left as they are, and index 12 still maps to bit 12 after the reversal.
             return bin.PadLeft(24, '0');
         }
 

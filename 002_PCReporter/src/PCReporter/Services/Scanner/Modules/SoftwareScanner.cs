@@ -10,6 +10,7 @@ using PCReporter.Services.Scanner.Results;
 using PCReporter.Services.Util;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Management.Automation.Runspaces;
 
@@ -187,12 +188,12 @@ namespace PCReporter.Services.Scanner.Modules
 
             foreach (var securityIdentifier in Registry.Users.GetSubKeyNames())
             {
-                RegistryKey appRepository = RegistryKey.OpenBaseKey(RegistryHive.Users, RegistryView.Default).OpenSubKey($@"{securityIdentifier}\{appRepositoryRegPath}");
+                using RegistryKey appRepository = RegistryKey.OpenBaseKey(RegistryHive.Users, RegistryView.Default).OpenSubKey($@"{securityIdentifier}\{appRepositoryRegPath}");
                 if (appRepository != null)
                 {
                     foreach (string packageName in appRepository.GetSubKeyNames())
                     {
-                        RegistryKey package = appRepository.OpenSubKey(packageName);
+                        using RegistryKey package = appRepository.OpenSubKey(packageName);
                         if (package != null && package.GetValue("PackageRootFolder") != null
                             && package.GetValue("DisplayName") != null)
                         {
@@ -223,26 +224,23 @@ namespace PCReporter.Services.Scanner.Modules
             {
                 RegistryView registryView = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
 
-                // The native Uninstall keys are read only on 64-bit systems; a 32-bit system reads
-                // just the WOW6432Node paths below.
-                if (registryView == RegistryView.Registry64)
+                // The native Uninstall keys are read on every system; the WOW6432Node paths below
+                // exist only on 64-bit systems.
+                using (RegistryKey subKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView).OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall"))
                 {
-                    using (RegistryKey subKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView).OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall"))
+                    if (subKey != null)
+                    {
+                        AddSoftwareToList(softwareList, subKey);
+                    }
+                }
+
+                foreach (string securityIdentifier in Registry.Users.GetSubKeyNames())
+                {
+                    using (RegistryKey subKey = RegistryKey.OpenBaseKey(RegistryHive.Users, registryView).OpenSubKey($@"{securityIdentifier}\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall"))
                     {
                         if (subKey != null)
                         {
                             AddSoftwareToList(softwareList, subKey);
-                        }
-                    }
-
-                    foreach (string securityIdentifier in Registry.Users.GetSubKeyNames())
-                    {
-                        using (RegistryKey subKey = RegistryKey.OpenBaseKey(RegistryHive.Users, registryView).OpenSubKey($@"{securityIdentifier}\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall"))
-                        {
-                            if (subKey != null)
-                            {
-                                AddSoftwareToList(softwareList, subKey);
-                            }
                         }
                     }
                 }
@@ -284,9 +282,10 @@ namespace PCReporter.Services.Scanner.Modules
                     if (subkey.GetValue("DisplayName") != null)
                     {
                         DateTime? installedDate = null;
-                        // When InstallDate is missing or does not parse, the key's last write time
-                        // is used as an approximation.
-                        if (DateTime.TryParse(subkey.GetValue("InstallDate")?.ToString(), out DateTime date))
+                        // InstallDate is usually yyyyMMdd. When it is missing or does not parse, the
+                        // key's last write time is used as an approximation.
+                        if (DateTime.TryParseExact(subkey.GetValue("InstallDate")?.ToString(), "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime date)
+                            || DateTime.TryParse(subkey.GetValue("InstallDate")?.ToString(), out date))
                         {
                             installedDate = date;
                         }

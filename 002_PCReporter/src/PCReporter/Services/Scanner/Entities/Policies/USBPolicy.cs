@@ -45,7 +45,7 @@ namespace PCReporter.Services.Scanner.Entities.Policies
         {
             if (USBPolicies.TryGetValue(policyName, out var regPath))
             {
-                var registry = Registry.LocalMachine.OpenSubKey(regPath);
+                using var registry = Registry.LocalMachine.OpenSubKey(regPath);
                 if (registry != null)
                 {
                     var value = registry.GetValue(policyName)?.ToString();
