@@ -25,7 +25,7 @@ namespace PCReporter.Tests
 
             service.ElapsedTimer(null, null);
             service.HeartbeatTimer(null, null);
-            service.StartupTimerCallack(null);
+            service.StartupTimerCallback(null);
 
             Assert.True(string.IsNullOrEmpty(ProgramConfig.PCRConfig.Token) && string.IsNullOrEmpty(Settings.Token));
             Assert.Equal(requests, Service.Bodies("Register").Count + Service.Bodies("Heartbeat").Count);

@@ -20,7 +20,7 @@ namespace PCReporter.Tests
     /// </summary>
     public class TestService : SolneVo
     {
-        public Timer StatusTimer => tmrTime;
+        public Timer StatusTimer => statusTimer;
         public Timer HeartbeatTimerOf => heartbeatTimer;
     }
 
@@ -67,7 +67,7 @@ namespace PCReporter.Tests
             WriteConfig(response == null ? "{ WebServiceURL: 'http://127.0.0.1:1/api/' }" : "{}");
             Settings.WSURL = new Settings.WSEndpoints();
 
-            service.StartupTimerCallack(null);
+            service.StartupTimerCallback(null);
 
             WriteConfig();
             Settings.WSURL = new Settings.WSEndpoints();

@@ -71,9 +71,9 @@ namespace DeviceReporter
                 packet.isFirstPayload = PCReporter.Common.Settings.IsFirstPayload;
 
                 #region Software
-                SoftwareScanResult init = new SoftwareScanner(prevInstalledSoftware).Result;
-                List<SoftwareProperty> installedSoftware = (List<SoftwareProperty>)init.Value;
-                packet.softwareDiff = init.softwareDiff;
+                SoftwareScanResult sw = new SoftwareScanner(prevInstalledSoftware).Result;
+                List<SoftwareProperty> installedSoftware = (List<SoftwareProperty>)sw.Value;
+                packet.softwareDiff = sw.softwareDiff;
                 // Copied so the baseline is a separate list from the scanner's result; the items
                 // themselves are shared.
                 prevInstalledSoftware = new List<SoftwareProperty>(installedSoftware);
@@ -122,9 +122,9 @@ namespace DeviceReporter
 
                 #region Configuration
                 ConfigurationScanResult cs = new ConfigurationScanner(prevFileShares).Result;
-                var prevFS = cs.CurrentFileShares;
+                var fs = cs.CurrentFileShares;
                 packet.configuration = (ConfigurationProperty)cs.Value;
-                prevFileShares = new List<FileShareProperty>(prevFS);
+                prevFileShares = new List<FileShareProperty>(fs);
                 #endregion
 
                 // Cleared only after every section succeeds. An exception leaves it set, so the

@@ -50,7 +50,7 @@ namespace PCReporter
         /// <summary>
         /// Timer that updates the machine's status
         /// </summary>
-        protected System.Timers.Timer tmrTime = new System.Timers.Timer();
+        protected System.Timers.Timer statusTimer = new System.Timers.Timer();
 
         /// <summary>
         /// Timer that pings the server
@@ -196,7 +196,7 @@ namespace PCReporter
             int regTimerInt = ProgramConfig.GetInitialRegistrationTimerInterval();
             // The period is Timeout.Infinite, so this fires exactly once after regTimerInt ms. The
             // field keeps the timer referenced so it is not collected before it fires.
-            startupTimer = new System.Threading.Timer(StartupTimerCallack, null, regTimerInt, Timeout.Infinite);
+            startupTimer = new System.Threading.Timer(StartupTimerCallback, null, regTimerInt, Timeout.Infinite);
 
             int heartBeatInterval = ProgramConfig.GetHeartbeatTimerInterval();
 
@@ -208,9 +208,9 @@ namespace PCReporter
             int nTimerInt = ProgramConfig.GetTimerInterval();
 
             // Create a timer
-            tmrTime.Interval = nTimerInt;
-            tmrTime.Elapsed += new ElapsedEventHandler(this.ElapsedTimer);
-            tmrTime.Start();
+            statusTimer.Interval = nTimerInt;
+            statusTimer.Elapsed += new ElapsedEventHandler(this.ElapsedTimer);
+            statusTimer.Start();
         }
 
         /// <summary>
@@ -223,7 +223,7 @@ namespace PCReporter
                     EventID.StoppingService
                 );
             startupTimer?.Dispose();
-            tmrTime.Stop();
+            statusTimer.Stop();
             heartbeatTimer.Stop();
             SoftwareInstallMonitor?.Stop();
             if (updateEnabled)
@@ -236,7 +236,7 @@ namespace PCReporter
 
         #region Timer Handling
 
-        public void StartupTimerCallack(object state)
+        public void StartupTimerCallback(object state)
         {
             // This timer fires only once. If there is no token yet, registration is not retried
             // here; the status timer does it later, because the state is REGISTER.
@@ -303,7 +303,7 @@ namespace PCReporter
 
                 // Stop the timer
                 // It will be restarted later
-                tmrTime.Stop();
+                statusTimer.Stop();
 
                 // Snapshot the state once, because doRegister changes CurrentState while the
                 // switch is running.
@@ -327,10 +327,10 @@ namespace PCReporter
                 }
 
                 // Restart the timer
-                tmrTime.Interval = ProgramConfig.GetTimerInterval();
+                statusTimer.Interval = ProgramConfig.GetTimerInterval();
                 // Re-read the interval each cycle, so a changed configuration takes effect on the
                 // next restart.
-                tmrTime.Start();
+                statusTimer.Start();
 
                 LoggingService.Instance.Info(
                         "Timer Restart: Current status is " + CurrentState.ToString(),
@@ -344,10 +344,10 @@ namespace PCReporter
 
                 // Restart the timer so we can try again,
                 // otherwise the timer will stop on an exception.
-                tmrTime.Interval = ProgramConfig.GetTimerInterval();
+                statusTimer.Interval = ProgramConfig.GetTimerInterval();
                 // System.Timers.Timer does not restart by itself once it has been stopped above,
                 // so the status cycle would end here without this.
-                tmrTime.Start();
+                statusTimer.Start();
                 LoggingService.Instance.Info(
                         "Restarting Timer: Current status is " + CurrentState.ToString(),
                         EventID.Starting
@@ -381,7 +381,7 @@ namespace PCReporter
                 {
                     // Stop both timers first so no further status or heartbeat tick starts once
                     // removal begins.
-                    tmrTime.Stop();
+                    statusTimer.Stop();
                     heartbeatTimer.Stop();
                     Uninstaller.Uninstall();
                 }
@@ -591,13 +591,13 @@ namespace PCReporter
         }
 
         // CONDITIONS TO ENTER: IN "ACTIVE STATE", STATUS RECEIVED
-        protected bool doMachineCheck(String tt)
+        protected bool doMachineCheck(String payload)
         {
             // Returns false only when an exception escapes. The result of uploadStatus is not
             // passed back.
             try
             {
-                if (tt != null)
+                if (payload != null)
                 {
                     LoggingService.Instance.Info("Payload receieved is not null!", EventID.TraceLogging);
                 }
@@ -608,7 +608,7 @@ namespace PCReporter
                 LoggingService.Instance.Info("Uploading machine status", EventID.TraceLogging);
 
                 // uploads the status to the web service
-                uploadStatus(tt);
+                uploadStatus(payload);
             }
             catch (Exception e)
             {

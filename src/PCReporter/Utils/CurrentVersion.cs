@@ -8,8 +8,8 @@ namespace PCReporter.Utils
     {
         public static string GetFileVersion()
         {
-            var V = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
-            System.Version version = new(V);
+            var fileVersion = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
+            System.Version version = new(fileVersion);
             return version.ToString();
         }
 

@@ -43,10 +43,10 @@ namespace PCReporter.Utils
 
             try
             {
-               string payloadToSend =  GetPayloadSize(payload);
+               string payloadSize =  GetPayloadSize(payload);
 
                 //Logging size of the send payload
-                LoggingService.Instance.Debug("Sending payload with size: " + payloadToSend);
+                LoggingService.Instance.Debug("Sending payload with size: " + payloadSize);
 
                 HttpWebRequest webRequest = (HttpWebRequest)HttpWebRequest.Create(targetURL);
                 webRequest.ContentType = "application/json";

@@ -308,13 +308,13 @@ namespace PCReporter.Services.Config
 
             var query2 = qs.Query("SELECT UUID FROM Win32_ComputerSystemProduct");
 
-            string serialNumber = String.Empty;
+            string uuid = String.Empty;
             foreach (ManagementObject mo in query2)
             {
-                serialNumber = mo["UUID"] as string;
+                uuid = mo["UUID"] as string;
             }
 
-            machineID += $"{serialNumber}_";
+            machineID += $"{uuid}_";
 
             return machineID;
         }

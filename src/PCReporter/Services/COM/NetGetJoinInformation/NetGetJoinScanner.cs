@@ -71,7 +71,7 @@ namespace PCReporter.Services.COM.NetGetJoinInformation
 		/// <summary>
 		/// The success return code of NetGetJoinInformation.
 		/// </summary>
-		private const Int32 DomainJoined = 0;
+		private const Int32 NERR_Success = 0;
 
 		/// <summary>
 		/// A cloud directory join is checked first, so a PC joined to both reports Entra.
@@ -106,7 +106,7 @@ namespace PCReporter.Services.COM.NetGetJoinInformation
 				}
 
 				// On failure joinStatus is not used, and the method reports not domain-joined.
-				if (result == DomainJoined)
+				if (result == NERR_Success)
 				{
 					// A workgroup or unjoined state both count as false.
 					status = joinStatus == NetJoinStatus.NetSetupDomainName;
@@ -135,18 +135,18 @@ namespace PCReporter.Services.COM.NetGetJoinInformation
 			try
 			{
 				NetFreeAadJoinInformation(IntPtr.Zero);
-				IntPtr pDomainInfo;
+				IntPtr pJoinInfo;
 				// A null tenant ID asks for the join information of the device.
-				int ret = NetGetAadJoinInformation(null, out pDomainInfo);
+				int ret = NetGetAadJoinInformation(null, out pJoinInfo);
 				LoggingService.Instance.Info($"Check for aad join status using NetGetAadJoinInformation returned {ret}", EventID.NET_JOIN_INFORMATION_TEST, nameof(IsAADJoined));
 				// A device that is not joined gets no buffer.
-				if (ret == 0 && pDomainInfo != IntPtr.Zero)
+				if (ret == 0 && pJoinInfo != IntPtr.Zero)
 				{
-					DSREG_JOIN_INFO g = (DSREG_JOIN_INFO)Marshal.PtrToStructure(pDomainInfo, typeof(DSREG_JOIN_INFO));
-					NetFreeAadJoinInformation(pDomainInfo);
+					DSREG_JOIN_INFO joinInfo = (DSREG_JOIN_INFO)Marshal.PtrToStructure(pJoinInfo, typeof(DSREG_JOIN_INFO));
+					NetFreeAadJoinInformation(pJoinInfo);
 					// Any non-default field counts as joined. A zeroed structure means no join
 					// information.
-					status = g.Equals(default(DSREG_JOIN_INFO)) == false;
+					status = joinInfo.Equals(default(DSREG_JOIN_INFO)) == false;
 					LoggingService.Instance.Info($"NetGetAadJoinInformation check returned isAadJoined={status}", EventID.NET_JOIN_INFORMATION_TEST, nameof(IsAADJoined));
 				}
 			}

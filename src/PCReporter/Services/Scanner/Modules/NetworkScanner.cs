@@ -182,7 +182,7 @@ namespace PCReporter.Services.Scanner.Modules
         /// </summary>
         private static bool TryReachGateway(IPInterfaceProperties ipp)
         {
-            bool called = false;
+            bool reached = false;
             using Ping ping = new Ping();
 
             try
@@ -192,7 +192,7 @@ namespace PCReporter.Services.Scanner.Modules
                     PingReply reply = ping.Send(gw.Address, 2000);
                     if (reply.Status == IPStatus.Success)
                     {
-                        called = true;
+                        reached = true;
                         break;
                     }
                 }
@@ -204,12 +204,12 @@ namespace PCReporter.Services.Scanner.Modules
                 LoggingService.Instance.ErrorLogAndReport(ex.Message ?? "", ex);
             }
 
-            return called;
+            return reached;
         }
 
         private static bool TryReachDns(IPInterfaceProperties ipp)
         {
-            bool called = false;
+            bool reached = false;
             using Ping ping = new Ping();
 
             try
@@ -221,7 +221,7 @@ namespace PCReporter.Services.Scanner.Modules
                     PingReply reply = ping.Send(dns, 2000);
                     if (reply.Status == IPStatus.Success)
                     {
-                        called = true;
+                        reached = true;
                     }
                 }
             }
@@ -230,7 +230,7 @@ namespace PCReporter.Services.Scanner.Modules
                 LoggingService.Instance.ErrorLogAndReport(ex.Message ?? "", ex);
             }
 
-            return called;
+            return reached;
         }
 
         /// <summary>

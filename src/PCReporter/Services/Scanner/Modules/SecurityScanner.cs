@@ -84,12 +84,12 @@ namespace PCReporter.Services.Scanner.Modules
                 var managementObjectCollection = _managementObjectQueryService.Query("root\\SecurityCenter2",
                     "SELECT * FROM FirewallProduct");
 
-                foreach (ManagementObject os in managementObjectCollection)
+                foreach (ManagementObject product in managementObjectCollection)
                 {
                     FirewallProperty firewall = new FirewallProperty
                     {
-                        name = os["DisplayName"]?.ToString(),
-                        status = DecodeState(os["ProductState"]?.ToString())
+                        name = product["DisplayName"]?.ToString(),
+                        status = DecodeState(product["ProductState"]?.ToString())
                     };
 
                     firewalls.Add(firewall);
@@ -174,12 +174,12 @@ namespace PCReporter.Services.Scanner.Modules
             {
                 var managementObjectCollection = _managementObjectQueryService.Query("root\\SecurityCenter2", "SELECT * FROM AntiVirusProduct");
 
-                foreach (ManagementObject os in managementObjectCollection)
+                foreach (ManagementObject product in managementObjectCollection)
                 {
                     AVProperty av = new AVProperty
                     {
-                        name = os["DisplayName"]?.ToString(),
-                        status = DecodeState(os["ProductState"]?.ToString())
+                        name = product["DisplayName"]?.ToString(),
+                        status = DecodeState(product["ProductState"]?.ToString())
                     };
 
                     avproducts.Add(av);

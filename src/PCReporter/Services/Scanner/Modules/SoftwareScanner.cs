@@ -92,9 +92,9 @@ namespace PCReporter.Services.Scanner.Modules
                     {
                         pipeline.Commands.AddScript("Get-AppxPackage -AllUsers | Select Name, Version, Publisher, PackageFullName, InstallLocation, PackageUserInformation");
 
-                        var resutls = pipeline.Invoke();
+                        var results = pipeline.Invoke();
                         // Package names containing a dash are dropped before any further lookups.
-                        var filtered = resutls.Where(x => !x.Properties["Name"].Value.ToString().Contains("-"));
+                        var filtered = results.Where(x => !x.Properties["Name"].Value.ToString().Contains("-"));
 
                         foreach (var line in filtered)
                         {

@@ -81,14 +81,14 @@ namespace PCReporter.Services.Scanner.Modules
                 var newName = SanitizeServiceName(userSpecificService.ServiceName);
                 // A template counts as running only if every instance with that prefix is running;
                 // one stopped instance marks it "Stopped/Paused".
-                var isRunning = userSpecificServices
+                var state = userSpecificServices
                     .Where(x => x.ServiceName.StartsWith(newName))
                     .Any(y => y.Status != ServiceControllerStatus.Running) ? "Stopped/Paused" : "Running";
 
                 SystemSoftwareProperty systemSoftware = new SystemSoftwareProperty()
                 {
                     name = newName,
-                    value = isRunning,
+                    value = state,
                 };
 
                 // Looked up under the sanitized template name, not the instance name.
@@ -102,11 +102,11 @@ namespace PCReporter.Services.Scanner.Modules
             }
             foreach (ServiceController systemService in systemServices)
             {
-                var isRunning = systemService.Status == ServiceControllerStatus.Running ? "Running" : "Stopped/Paused";
+                var state = systemService.Status == ServiceControllerStatus.Running ? "Running" : "Stopped/Paused";
                 SystemSoftwareProperty systemSoftware = new SystemSoftwareProperty()
                 {
                     name = systemService.ServiceName,
-                    value = isRunning,
+                    value = state,
                 };
 
                 PopulateWin32ServiceInfo(systemSoftware);
