@@ -201,16 +201,14 @@ namespace DeviceReporter
             // sends the request.
             using (var streamWriter = new StreamWriter(request.GetRequestStream()))
             {
-                string json = payload;
-
-                streamWriter.Write(json);
+                streamWriter.Write(payload);
             }
 
             var httpResponse = (HttpWebResponse)request.GetResponse();
             using (var streamReader = new StreamReader(httpResponse.GetResponseStream()))
             {
                 // The response body is read but not used.
-                var result = streamReader.ReadToEnd();
+                streamReader.ReadToEnd();
             }
             return true;
         }

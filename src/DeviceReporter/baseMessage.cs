@@ -56,8 +56,7 @@ namespace DeviceReporter
         public static object buildMessageFromJson(string json, Type theType)
         {
             try {
-                object rtnObject = JsonConvert.DeserializeObject(json, theType);
-                return rtnObject;
+                return JsonConvert.DeserializeObject(json, theType);
             } catch (Exception e)
             {
                 LoggingService.Instance.ErrorLogAndReport("Failed to deserialize object\n Source json is json", e, PCReporter.Common.Enums.EventID.UnknownError);

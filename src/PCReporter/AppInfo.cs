@@ -53,7 +53,7 @@ namespace PCReporter
         {
             var appList = new List<AppInfo>();
             using var ps = PowerShell.Create();
-            ps.AddCommand(string.Format("Get-AppxPackage"));
+            ps.AddCommand("Get-AppxPackage");
 
             // Invoke runs synchronously and returns every package before the loop starts.
             var results = ps.Invoke();

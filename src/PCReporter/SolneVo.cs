@@ -649,9 +649,7 @@ namespace PCReporter
             msg.controlToken = Settings.Token;
             msg.hardwareID = Settings.MachineId;
             msg.report = currentPayload;
-            string payload = msg.getJsonString();
-
-            return payload;
+            return msg.getJsonString();
         }
 
         private Payload SavePrevPayload(Payload payload)

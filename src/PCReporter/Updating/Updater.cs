@@ -75,13 +75,12 @@ namespace PCReporter.Updating
             WriteLog("Starting download of version: " + Config.msiName);
             try
             {
-                var RequestData = Config.requestObject;
                 HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(downloadLink);
                 webRequest.Method = "POST";
                 webRequest.ContentType = "application/json";
                 using (StreamWriter streamWriter = new StreamWriter(webRequest.GetRequestStream()))
                 {
-                    streamWriter.Write(JsonConvert.SerializeObject(RequestData, Config.jsonSettings));
+                    streamWriter.Write(JsonConvert.SerializeObject(Config.requestObject, Config.jsonSettings));
                 }
                 HttpWebResponse httpResponse = (HttpWebResponse)webRequest.GetResponse();
 
@@ -155,19 +154,18 @@ namespace PCReporter.Updating
 
             try
             {
-                var RequestData = Config.requestObject;
                 HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(Config.UpdateCheckURL);
                 webRequest.Method = "POST";
                 webRequest.ContentType = "application/json";
                 using (StreamWriter streamWriter = new StreamWriter(webRequest.GetRequestStream()))
                 {
-                    streamWriter.Write(JsonConvert.SerializeObject(RequestData, Config.jsonSettings));
+                    streamWriter.Write(JsonConvert.SerializeObject(Config.requestObject, Config.jsonSettings));
                 }
                 HttpWebResponse httpResponse = (HttpWebResponse)webRequest.GetResponse();
 
                 using (StreamReader responseReader = new StreamReader(httpResponse.GetResponseStream()))
                 {
-                    JObject response = JObject.Parse(responseReader.ReadToEnd().ToString());
+                    JObject response = JObject.Parse(responseReader.ReadToEnd());
 
                     if (response.SelectToken("result").Type == JTokenType.Null)
                     {
@@ -235,7 +233,7 @@ namespace PCReporter.Updating
         /// </summary>
         private static bool CheckIfUpdateTime()
         {
-            DateTime now = new DateTime(DateTime.Now.Ticks, DateTimeKind.Local);
+            DateTime now = DateTime.Now;
             WriteLog(string.Format("Checking time for update window -- Current time: {0}", now));
 
             return now > ProgramConfig.NextUpdate;

@@ -62,7 +62,7 @@ namespace PCReporter.Utils
                 {
                     string payloadResult = responseReader.ReadToEnd();
                     LoggingService.Instance.Info("Result of call is " + payloadResult, EventID.Logging);
-                    responsePayload = payloadResult.ToString();
+                    responsePayload = payloadResult;
                 }
 
                 return GetSuccessValue(responsePayload);

@@ -86,7 +86,7 @@ namespace PCReporter.Services.Reporting
                 using (var streamReader = new StreamReader(httpResponse.GetResponseStream()))
                 {
                     // A body that is not JSON throws here and ends in the catch below.
-                    response = JObject.Parse(streamReader.ReadToEnd().ToString())["success"].Value<bool>();
+                    response = JObject.Parse(streamReader.ReadToEnd())["success"].Value<bool>();
                 }
             }
             catch (Exception)

@@ -22,7 +22,7 @@ namespace PCReporter.Services.Util
             if (CanExecute())
             {
                 _executionCount++;
-                _prevExecutionTime = new DateTime(DateTime.Now.Ticks, DateTimeKind.Local);
+                _prevExecutionTime = DateTime.Now;
                 // SetMethod must be called first. The counter and time update before the action
                 // runs, so an action that throws still counts.
                 _methodToExecute();
@@ -34,7 +34,7 @@ namespace PCReporter.Services.Util
             if (_prevExecutionTime == null)
             {
                 // The first call only records the time. The count starts at zero.
-                _prevExecutionTime = new DateTime(DateTime.Now.Ticks, DateTimeKind.Local);
+                _prevExecutionTime = DateTime.Now;
             }
             else
             {
@@ -46,14 +46,13 @@ namespace PCReporter.Services.Util
 
             // An unset or zero MaxRequest blocks every call. PerMinute(0) resets the count on
             // every later call.
-            return _executionCount >= _requestLimit ? false : true;
+            return _executionCount < _requestLimit;
         }
 
         private bool MinuteRestrictionPassed()
         {
             var currentTime = DateTime.Now;
-            currentTime = new DateTime(currentTime.Ticks, DateTimeKind.Local);
-            return currentTime.Subtract(_prevExecutionTime.GetValueOrDefault()) >= TimeSpan.FromMinutes(_minuteRestriction) ? true : false;
+            return currentTime.Subtract(_prevExecutionTime.GetValueOrDefault()) >= TimeSpan.FromMinutes(_minuteRestriction);
         }
 
         public MethodController SetMethod(Action methodToExecute)

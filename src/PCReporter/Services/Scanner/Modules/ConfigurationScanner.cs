@@ -22,7 +22,7 @@ namespace PCReporter.Services.Scanner.Modules
         private readonly ManagementObjectQueryService _managementObjectQueryService;
         private DomainJoinStatus domainJoinStatus;
 
-        public ConfigurationScanner(System.Collections.Generic.List<FileShareProperty> prevFileShares)
+        public ConfigurationScanner(List<FileShareProperty> prevFileShares)
         {
             _managementObjectQueryService = new ManagementObjectQueryService();
             _prevFileShares = prevFileShares;
@@ -125,9 +125,7 @@ namespace PCReporter.Services.Scanner.Modules
         private Dictionary<string, bool> GetUSBPolicies()
         {
             var usbPolicy = new USBPolicy();
-            var values = usbPolicy.GetValues();
-
-            return values;
+            return usbPolicy.GetValues();
         }
 
         private Dictionary<string, object> GetPasswordPolicies()

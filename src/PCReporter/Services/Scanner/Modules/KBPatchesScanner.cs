@@ -15,7 +15,7 @@ namespace PCReporter.Services.Scanner.Modules
         /// <summary>
         /// Previous KBs collected
         /// </summary>
-        private static System.Collections.Generic.List<string> prevKBs;
+        private static List<string> prevKBs;
 
         public KBPatchesScanner(List<string> prevKBs)
         {
@@ -38,7 +38,7 @@ namespace PCReporter.Services.Scanner.Modules
                 localTimeZone = TimeZone.CurrentTimeZone.StandardName
             };
 
-            System.Collections.Generic.List<string> kbs = GetKBs();
+            List<string> kbs = GetKBs();
 
             result.Value = kbs;
 
@@ -46,7 +46,7 @@ namespace PCReporter.Services.Scanner.Modules
 
             // Whatever GetKBs returned becomes the next baseline; after a failure that is the
             // previous baseline.
-            KBPatchesScanner.prevKBs = new System.Collections.Generic.List<string>(kbs);
+            KBPatchesScanner.prevKBs = new List<string>(kbs);
 
             return result;
         }

@@ -114,7 +114,7 @@ namespace PCReporter.Services.Scanner.Modules
                                     // The first gateway the OS reports counts as the default. With
                                     // no gateways this stays null, though the check above means at
                                     // least one exists here.
-                                    newInterface.defaultGateway = newInterface.gateways?.FirstOrDefault()?.ToString();
+                                    newInterface.defaultGateway = newInterface.gateways?.FirstOrDefault();
                                     newInterface.dhcpServers.AddRange(ipp.DhcpServerAddresses?.Select(x => x.ToString()));
 
                                     foreach (var addr in ipp.DnsAddresses)

@@ -133,7 +133,7 @@ namespace PCReporter.Services.Scanner.Modules
                         runspace.Close();
                     }
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     LoggingService.Instance.Info("Could not perform Windows Firewall check via powershell", Common.Enums.EventID.SECURITY_WARNING);
                 }
@@ -155,7 +155,7 @@ namespace PCReporter.Services.Scanner.Modules
                     });
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 LoggingService.Instance.Info("Could not perform Windows Firewall check via HNetCfg.FwMgr", Common.Enums.EventID.SECURITY_WARNING);
             }
@@ -221,7 +221,7 @@ namespace PCReporter.Services.Scanner.Modules
                         runspace.Close();
                     }
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     LoggingService.Instance.Info("Could not perform default Windows Defender search", Common.Enums.EventID.SECURITY_INFORMATION);
                 }
