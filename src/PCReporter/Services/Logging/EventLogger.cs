@@ -155,10 +155,9 @@ namespace PCReporter.Services.Logging
             // Write failures are swallowed so that logging never throws into the caller.
             try
             {
-                // Same value as Setting.MaxLogText. Longer entries lose their tail.
-                var MAX_LOG_TEXT = 800;
-                if (message.Length > MAX_LOG_TEXT)
-                    message = message.Substring(0, MAX_LOG_TEXT);
+                // Longer entries lose their tail.
+                if (message.Length > Setting.MaxLogText)
+                    message = message.Substring(0, Setting.MaxLogText);
                 WindowsLog.WriteEntry(message, winType, (int)ID);
             }
             catch (Exception)

@@ -18,9 +18,9 @@ namespace PCReporter.Services.Scanner.Entities.Policies
         /// </summary>
         private static Dictionary<string, string> USBPolicies { get; } = new Dictionary<string, string>()
         {
-            { "Deny_Write", $@"Software\Policies\Microsoft\Windows\RemovableStorageDevices\{GUID}" },
-            { "Deny_Read", $@"Software\Policies\Microsoft\Windows\RemovableStorageDevices\{GUID}" },
-            { "Deny_Execute", $@"Software\Policies\Microsoft\Windows\RemovableStorageDevices\{GUID}" },
+            { "Deny_Write", $@"{RegPath}\{GUID}" },
+            { "Deny_Read", $@"{RegPath}\{GUID}" },
+            { "Deny_Execute", $@"{RegPath}\{GUID}" },
             { "Deny_All", RegPath },
             { "AllowRemoteDASD", RegPath},
         };
