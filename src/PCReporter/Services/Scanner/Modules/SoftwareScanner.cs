@@ -272,11 +272,11 @@ namespace PCReporter.Services.Scanner.Modules
             return softwareList.ToList();
         }
 
-        private void AddSoftwareToList(HashSet<SoftwareProperty> softwareList, RegistryKey subKey)
+        private void AddSoftwareToList(HashSet<SoftwareProperty> softwareList, RegistryKey uninstallKey)
         {
-            foreach (string subName in subKey.GetSubKeyNames())
+            foreach (string subName in uninstallKey.GetSubKeyNames())
             {
-                using (RegistryKey subkey = subKey.OpenSubKey(subName))
+                using (RegistryKey subkey = uninstallKey.OpenSubKey(subName))
                 {
                     // Entries without a DisplayName are hidden components and are not reported.
                     if (subkey.GetValue("DisplayName") != null)
