@@ -51,8 +51,7 @@ namespace PCReporter.Services.Util
 
         private bool MinuteRestrictionPassed()
         {
-            var currentTime = DateTime.Now;
-            return currentTime.Subtract(_prevExecutionTime.GetValueOrDefault()) >= TimeSpan.FromMinutes(_minuteRestriction);
+            return DateTime.Now.Subtract(_prevExecutionTime.GetValueOrDefault()) >= TimeSpan.FromMinutes(_minuteRestriction);
         }
 
         public MethodController SetMethod(Action methodToExecute)
